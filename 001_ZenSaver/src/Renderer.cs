@@ -38,9 +38,9 @@ namespace ZenSaver {
             postProg = Program(Shaders.BgVS, Shaders.PostFS);
             Gl.GenVertexArrays(1, out emptyVao);
             Gl.GenBuffers(1, out instVbo);
-            for (int k = 0; k < Choreo.KINDS; k++) meshes[k] = Upload(k);
             Win.RECT r; Win.GetClientRect(hwnd, out r);
             choreo = new Choreo(Math.Max(1, r.R - r.L) / (float)Math.Max(1, r.B - r.T), st);
+            for (int k = 0; k < Choreo.KINDS; k++) meshes[k] = Upload(k);
         }
 
         static uint Shader(int type, string src) {
@@ -64,9 +64,9 @@ namespace ZenSaver {
 
         // a kind's mesh in a VAO: attributes 0-3 per vertex, 4-8 per instance from the shared buffer
         Mesh Upload(int kind) {
-            int[] idx; float norm;
-            float[] v = Shapes.Build(kind, out idx, out norm);
-            Mesh m = new Mesh { Verts = idx.Length, Norm = norm };
+            int[] idx; float extent;
+            float[] v = Shapes.Build(kind, out idx, out extent);
+            Mesh m = new Mesh { Verts = idx.Length, Norm = choreo.KindSize(kind) / extent };
             Gl.GenVertexArrays(1, out m.Vao); Gl.BindVertexArray(m.Vao);
             Gl.GenBuffers(1, out m.Vbo); Gl.BindBuffer(Gl.ARRAY_BUFFER, m.Vbo);
             Gl.BufferData(Gl.ARRAY_BUFFER, new IntPtr(v.Length * 4), v, Gl.STATIC_DRAW);
