@@ -47,8 +47,9 @@ namespace ZenSaver {
         }
 
         void Tick() {
-            // the preview ends by itself once its host window is gone
-            if (host != IntPtr.Zero && !Win.IsWindow(host)) { timer.Stop(); Close(); return; }
+            // the preview ends by itself once its host window is gone: this child window went with it,
+            // so there is no window left to close
+            if (host != IntPtr.Zero && !Win.IsWindow(host)) { timer.Stop(); Environment.Exit(0); }
             gl.Frame((DateTime.Now - start).TotalSeconds, ClientSize.Width, ClientSize.Height);
         }
 
