@@ -14,7 +14,7 @@ namespace ZenSaver {
             Mode mode = Parse(args, out host);
             Application.EnableVisualStyles();
             Settings st = Settings.Load();
-            if (mode == Mode.Config) Application.Run(new SettingsForm(st));
+            if (mode == Mode.Config) new SettingsForm(st).ShowDialog();
             else Application.Run(new SaverForm(st, mode == Mode.Preview ? host : IntPtr.Zero));
         }
 

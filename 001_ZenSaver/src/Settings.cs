@@ -6,7 +6,7 @@ namespace ZenSaver {
     // the user's choices, kept under HKCU\Software\SakuraZenSaver (the key the setup removes)
     internal class Settings {
         public const string Key = @"Software\SakuraZenSaver";
-        public float DensityScale = 1f;     // 0.5 .. 2: more, smaller figures below 1
+        public float DensityScale = 1f;     // 0.5 .. 2, the scene density Choreo scales by
         public float SceneSeconds = 30f;    // 10 .. 300 seconds per scene
         public bool Sdr = true;             // false: HDR10 output for the post pass
         public float Peak = 1000f;          // 400 .. 10000 nits, the HDR display's peak
