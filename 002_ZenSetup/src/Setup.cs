@@ -501,7 +501,7 @@ namespace ZenSetup
             Application.EnableVisualStyles();
             // The "/uninstall" argument from the uninstall entry opens the form in uninstall mode.
             // Any other argument opens install mode.
-            Application.Run(new SetupForm(mode == "/uninstall"));
+            new SetupForm(mode == "/uninstall").ShowDialog();
             return 0;
         }
     }
