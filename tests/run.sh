@@ -10,7 +10,7 @@ $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete li
 sh stubs/build.sh
 dotnet build tests -nologo -v q
 xunit=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -path '*net472/xunit.console.exe')
-here=$PWD
-export LD_LIBRARY_PATH="$here/stubs/lib" PATH="$here/stubs:$PATH" MONO_CONFIG="$here/stubs/lib/mono.config"
+stubs=$PWD/stubs
+. "$stubs/env.sh"
 # a fresh HOME: Mono keeps HKEY_CURRENT_USER under it, and the tests write the saver's and the setup's keys
 HOME=$(mktemp -d) xvfb-run -a -s "-screen 0 1280x720x24 +extension GLX" mono "$xunit" tests/bin/Debug/net48/ZenTests.dll -xml tests/results.xml
