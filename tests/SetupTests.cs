@@ -61,6 +61,25 @@ namespace ZenTests {
         }
 
         [Fact]
+        public void InstalledSetupClosesAfterUninstallSoItsFolderCanGo() {
+            string log = Path.Combine(dir, "setup.log");
+            Assert.Equal(0, Main("/elevated-install", log, typeof(ZenSetup.Program).Assembly.Location, Fake("SakuraZen-tmp.scr", 10)));
+            var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.GetFullPath(Paths.AppSetup) + "\" /uninstall") { UseShellExecute = false };
+            // its admin step runs in the temp folder, where Mono's install paths then point
+            psi.EnvironmentVariables["TMPDIR"] = dir;
+            using (var p = System.Diagnostics.Process.Start(psi)) {
+                // Tab from Close to Uninstall, then press it
+                System.Diagnostics.Process.Start("xdotool", "search --sync --onlyvisible --name \"Uninstall Sakura Zen\" sleep 1 key Tab space").WaitForExit();
+                bool closed = p.WaitForExit(15000);
+                if (!closed) p.Kill();
+                Assert.True(closed);
+            }
+            for (int i = 0; i < 50 && Directory.Exists(Paths.AppDir); i++) Thread.Sleep(200);
+            Assert.False(Directory.Exists(Paths.AppDir));
+            Assert.Contains("admin step exit code 0", File.ReadAllText(Path.Combine(dir, "zen_setup.log")));
+        }
+
+        [Fact]
         public void AdminStepsFailWithTheirExitCodes() {
             string log = Path.Combine(dir, "setup.log");
             Assert.Equal(3, Main("/elevated-bogus", log));

@@ -6,7 +6,7 @@ set -e
 cd "$(dirname "$0")/.."
 [ "$(id -u)" = 0 ] || sudo=sudo
 $sudo apt-get update -qq
-$sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete libgdiplus xvfb xauth libx11-dev libgl1-mesa-dev libgl1-mesa-dri >/dev/null
+$sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete libgdiplus xvfb xauth libx11-dev libgl1-mesa-dev libgl1-mesa-dri xdotool >/dev/null
 sh stubs/build.sh
 dotnet build tests -nologo -v q
 xunit=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -path '*net472/xunit.console.exe')

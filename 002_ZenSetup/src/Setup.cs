@@ -449,6 +449,10 @@ namespace ZenSetup
                 status.ForeColor = Color.FromArgb(0, 110, 50);
                 status.Text = "Sakura Zen has been removed.";
                 primary.Visible = false;
+                // The folder removal starts about two seconds after the admin step. A setup running
+                // from that folder closes, so its process exits and releases its file in time.
+                if (string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(Paths.AppSetup), StringComparison.OrdinalIgnoreCase))
+                    Close();
             }
             catch (Exception ex)
             {
