@@ -3,4 +3,4 @@
 # Arguments as Windows passes them: /s, /p <window id>, /c, /c:<window id>, or none.
 stubs=$(cd "$(dirname "$0")" && pwd)
 . "$stubs/env.sh"
-exec mono "$stubs/../001_ZenSaver/bin/${CONFIGURATION:-Debug}/net48/SakuraZen.scr" "$@"
+exec mono "$stubs/../ZenSaver/bin/${CONFIGURATION:-Debug}/net48/SakuraZen.scr" "$@"

@@ -5,4 +5,4 @@
 stubs=$(cd "$(dirname "$0")" && pwd)
 . "$stubs/env.sh"
 cd "${TMPDIR:-/tmp}"
-exec mono "$stubs/../002_ZenSetup/bin/${CONFIGURATION:-Debug}/net48/SakuraZenSetup.exe" "$@"
+exec mono "$stubs/../ZenSetup/bin/${CONFIGURATION:-Debug}/net48/SakuraZenSetup.exe" "$@"
