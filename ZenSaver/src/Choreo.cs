@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 
 namespace ZenSaver {
     // The choreography: three scenes that follow each other in sequence (A -> B -> C -> A -> ...),

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace ZenSaver {
     // GPU mesh handles
     internal class Mesh {

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace ZenSaver {
   // GLSL sources for the scene, the sky and the screen-space post pass
@@ -312,30 +313,30 @@ void main(){
     /// <summary>
     /// Every DC from GetDC must go back through ReleaseDC with the same window handle.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern IntPtr GetDC(IntPtr h);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern int ReleaseDC(IntPtr h, IntPtr dc);
+    [DllImport("user32.dll")] public static extern IntPtr GetDC(IntPtr h);
+    [DllImport("user32.dll")] public static extern int ReleaseDC(IntPtr h, IntPtr dc);
     /// <summary>
     /// Returns a 1-based format index, or 0 if no format matches. The result and the same PFD go to
     /// SetPixelFormat, which can succeed only once per window.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")] public static extern int ChoosePixelFormat(IntPtr dc, ref PFD p);
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")] public static extern bool SetPixelFormat(IntPtr dc, int f, ref PFD p);
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")] public static extern bool SwapBuffers(IntPtr dc);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern bool GetClientRect(IntPtr h, out RECT r);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern bool IsWindow(IntPtr h);
+    [DllImport("gdi32.dll")] public static extern int ChoosePixelFormat(IntPtr dc, ref PFD p);
+    [DllImport("gdi32.dll")] public static extern bool SetPixelFormat(IntPtr dc, int f, ref PFD p);
+    [DllImport("gdi32.dll")] public static extern bool SwapBuffers(IntPtr dc);
+    [DllImport("user32.dll")] public static extern bool GetClientRect(IntPtr h, out RECT r);
+    [DllImport("user32.dll")] public static extern bool IsWindow(IntPtr h);
     /// <summary>
     /// Re-parents the saver window into a host window for embedded rendering. The style changes
     /// made through SetWindowLong go with this call.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern IntPtr SetParent(IntPtr child, IntPtr parent);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern int SetWindowLong(IntPtr h, int idx, int v);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern int GetWindowLong(IntPtr h, int idx);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern bool SetProcessDPIAware();
+    [DllImport("user32.dll")] public static extern IntPtr SetParent(IntPtr child, IntPtr parent);
+    [DllImport("user32.dll")] public static extern int SetWindowLong(IntPtr h, int idx, int v);
+    [DllImport("user32.dll")] public static extern int GetWindowLong(IntPtr h, int idx);
+    [DllImport("user32.dll")] public static extern bool SetProcessDPIAware();
     /// <summary>
     /// This export is missing from older user32 builds. Calling it there throws
     /// EntryPointNotFoundException, so SetProcessDPIAware is the fallback.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll")] public static extern bool SetProcessDpiAwarenessContext(IntPtr v);
+    [DllImport("user32.dll")] public static extern bool SetProcessDpiAwarenessContext(IntPtr v);
     /// <summary>
     /// Field order must stay left, top, right, bottom to match the Win32 RECT.
     /// </summary>
