@@ -141,12 +141,12 @@ namespace ZenSetup
         public static void MakeCurrent(string scrPath, int minutes)
         {
             // Sets the idle timeout in seconds, so minutes are multiplied by 60: the box's range
-            // of 1 to 120 gives 60 to 7200 seconds, and the default of 5 gives 300. Flag 3 writes
+            // of 1 to 120 gives 60 to 7200 seconds, and the default of 5 gives 300. SPIF_UPDATE writes
             // the change to the user profile and broadcasts it.
-            Native.SystemParametersInfo(15, (uint)(minutes * 60), IntPtr.Zero, 3);
-            // Action 17 with 1 turns the screensaver on. Without it, the timeout and path can be
+            Native.SystemParametersInfo(Native.SPI_SETSCREENSAVETIMEOUT, (uint)(minutes * 60), IntPtr.Zero, Native.SPIF_UPDATE);
+            // SPI_SETSCREENSAVEACTIVE with 1 turns the screensaver on. Without it, the timeout and path can be
             // set while the screensaver stays off.
-            Native.SystemParametersInfo(17, 1, IntPtr.Zero, 3);
+            Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 1, IntPtr.Zero, Native.SPIF_UPDATE);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
             {
                 key.SetValue("SCRNSAVE.EXE", scrPath);
@@ -172,9 +172,9 @@ namespace ZenSetup
                 // Clear the screensaver choice only if it really is ours.
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
                     key.DeleteValue("SCRNSAVE.EXE", false);
-                // Action 17 with 0 turns the screensaver off, so Windows does not keep trying to
+                // SPI_SETSCREENSAVEACTIVE with 0 turns the screensaver off, so Windows does not keep trying to
                 // start a removed file.
-                Native.SystemParametersInfo(17, 0, IntPtr.Zero, 3);
+                Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 0, IntPtr.Zero, Native.SPIF_UPDATE);
             }
             // The false argument makes a missing settings key a no-op rather than an error.
             Registry.CurrentUser.DeleteSubKeyTree(Paths.SettingsKey, false);
