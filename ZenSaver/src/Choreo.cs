@@ -58,7 +58,7 @@ namespace ZenSaver {
         static float Env(float x) { return x < 0 ? 0 : Smooth(x / 0.04f) * (float)Math.Exp(-x / 0.2); }
         static float Env2(float x) { return x < 0 ? 0 : Smooth(x / 0.6f) * (float)Math.Exp(-x / 1.1); }
         // a pulse every 5 s
-        public static float Beat(float t) { float c = Mod(t, 5f); return c < 0 ? 0 : Smooth(c / 0.15f) * (float)Math.Exp(-c / 1.8); }
+        public static float Beat(float t) { float c = Mod(t, BAR); return c < 0 ? 0 : Smooth(c / 0.15f) * (float)Math.Exp(-c / 1.8); }
 
         // pick a kind by the KWEIGHT distribution
         static int PickKind(float h) {
@@ -124,7 +124,7 @@ namespace ZenSaver {
             // Centred 0.02 up; the angle is measured from straight up, giving five lobes from the
             // 2.5 factor.
             float r = (float)Math.Sqrt(g.X * g.X + (g.Y - 0.02f) * (g.Y - 0.02f));
-            float ang = (float)Math.Atan2(g.Y - 0.02f, g.X) - 1.5707963f;
+            float ang = (float)Math.Atan2(g.Y - 0.02f, g.X) - (float)Math.PI / 2;
             if (r < 0.24f) return 2;
             float rim = 0.98f * (0.62f + 0.38f * Math.Abs(Cos(ang * 2.5f)));
             return r < rim ? 1 : 0;
@@ -136,42 +136,42 @@ namespace ZenSaver {
             V3 u = new V3((float)Math.Cos(ang), (float)Math.Sin(ang), 0);
             V3 v = new V3(-(float)Math.Sin(ang), (float)Math.Cos(ang), 0);
             float cell = 0.28f * dens, adv = 0.36f * dens; // lane spacing, and pitch of a lane's cells along travel
-            float wden = 2 * asp + 1.2f;                   // length along the lanes, with margin
+            float laneLen = 2 * asp + 1.2f;                // length along the lanes, with margin
             float wv = 2 + 2 * asp * Math.Abs(Sin(ang)) + 0.4f; // across-lane span, plus swing margin
             // One extra lane covers the rounding at the edge.
-            int lanes = (int)Math.Ceiling(wv / cell) + 1, perLane = (int)Math.Ceiling(wden / adv);
+            int lanes = (int)Math.Ceiling(wv / cell) + 1, perLane = (int)Math.Ceiling(laneLen / adv);
             int n = lanes * perLane; Ensure(n);
             Pose[] o = toB ? b : a;
-            V3 dr = new V3(0.5f * asp * Sin(0.05 * t + 1), 0.4f * Sin(0.07 * t), 0);
+            V3 drift = new V3(0.5f * asp * Sin(0.05 * t + 1), 0.4f * Sin(0.07 * t), 0);
             for (int l = 0; l < lanes; l++) {
                 float w = -wv / 2 + l * cell;
                 float spd = 0.05f + 0.02f * Hash(l, 3); // own pace per lane
-                float du = wden / perLane;
+                float du = laneLen / perLane;
                 float lbias = 0.2f * Sin(l * 2.1) - 0.1f; // signed depth offset per lane
                 for (int j = 0; j < perLane; j++) {
                 int i = l * perLane + j;
                 int kd = Kind[i];
                 // Position wraps around the lane length so figures leaving one end re-enter at the
                 // other, offset per lane by a hash.
-                float dd = Mod((j * du) + t * spd + Hash(l, 5) * wden, wden) - wden / 2;
+                float dd = Mod((j * du) + t * spd + Hash(l, 5) * laneLen, laneLen) - laneLen / 2;
                 float wob = 0.06f * Sin(dd * 2.3 + l * 1.7 + t * 0.2);
                 float slope = 0.14f * Cos(dd * 2.3 + l * 1.7 + t * 0.2);
                 V3 p = u * dd + v * (w + wob);
-                float rise = (p - dr).Len * 0.4f; float bt = Beat(t - rise); // beat delayed by distance from the drift centre
+                float rise = (p - drift).Len * 0.4f; float bt = Beat(t - rise); // beat delayed by distance from the drift centre
                 p += new V3(0.02f * Sin(t * 0.7 + i), 0.02f * Sin(t * 0.5 + i * 1.3), lbias + 0.06f * bt);
-                Q dn;
+                Q rot;
                 if (Facing(kd))
-                    dn = Q.Axis(new V3(0, 0, 1), ang + (float)Math.Atan(slope)) // bank along the wave
-                       * Q.Axis(new V3(0, 1, 0), 0.25f * Sin(t * 0.2 + i))
-                       * Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.3 + i));
+                    rot = Q.Axis(new V3(0, 0, 1), ang + (float)Math.Atan(slope)) // bank along the wave
+                        * Q.Axis(new V3(0, 1, 0), 0.25f * Sin(t * 0.2 + i))
+                        * Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.3 + i));
                 else if (Upright(kd)) // no banking
-                    dn = Q.Axis(new V3(0, 0, 1), 0.12f * Sin(t * 0.4 + i))
-                       * Q.Axis(new V3(0, 1, 0), 0.5f * Sin(t * 0.15 + i));
+                    rot = Q.Axis(new V3(0, 0, 1), 0.12f * Sin(t * 0.4 + i))
+                        * Q.Axis(new V3(0, 1, 0), 0.5f * Sin(t * 0.15 + i));
                 else
-                    dn = Q.Axis(new V3(0, 0, 1), 0.6f * Sin(t * 0.25 + i))
-                       * Q.Axis(new V3(1, 0, 0), 0.5f * Sin(t * 0.3 + i * 1.7))
-                       * Q.Axis(new V3(0, 1, 0), 0.4f * Sin(t * 0.2 + i));
-                o[i].P = p; o[i].R = dn;
+                    rot = Q.Axis(new V3(0, 0, 1), 0.6f * Sin(t * 0.25 + i))
+                        * Q.Axis(new V3(1, 0, 0), 0.5f * Sin(t * 0.3 + i * 1.7))
+                        * Q.Axis(new V3(0, 1, 0), 0.4f * Sin(t * 0.2 + i));
+                o[i].P = p; o[i].R = rot;
                 o[i].S = 0.105f / dens * (0.85f + 0.3f * Hash(i, 9));
                 o[i].Glow = 0.8f * bt; o[i].Calm = 0.7f;
                 }
@@ -193,17 +193,17 @@ namespace ZenSaver {
             // the centre figure
             o[0].P = new V3(0, -0.15f, 0.25f);
             o[0].R = Q.Axis(new V3(0, 1, 0), 0.25f * Sin(t * 0.1)); o[0].S = 0.4f; o[0].Glow = 0.3f * beat; o[0].Calm = 1;
-            float ready = Mod(t, 5f); // the ring clock, restarting on each beat
+            float sinceBeat = Mod(t, BAR); // the ring clock, restarting on each beat
             int i = 1;
             for (int k = 0; k < nrings; k++) {
                 float rad = (0.55f + 0.3f * k) * Math.Min(1.3f, asp / 1.3f);
                 float spin = (0.1f - 0.008f * k) * (k % 2 == 0 ? 1 : -1);
                 // A Gaussian band moving outward at 0.55 units per second of the ring clock, width
                 // 0.18, easing in over 0.2 s and decaying over 3 s.
-                float wave = (float)Math.Exp(-Math.Pow((rad - ready * 0.55f) / 0.18f, 2)) * Smooth(ready / 0.2f) * (float)Math.Exp(-ready / 3.0);
+                float wave = (float)Math.Exp(-Math.Pow((rad - sinceBeat * 0.55f) / 0.18f, 2)) * Smooth(sinceBeat / 0.2f) * (float)Math.Exp(-sinceBeat / 3.0);
                 for (int j = 0; j < per[k]; j++, i++) {
                     int kd = Kind[i];
-                    float th = (float)j / per[k] * 6.2831855f + spin * t + Hash(k, 5) * 6.28f;
+                    float th = (float)j / per[k] * 2 * (float)Math.PI + spin * t + Hash(k, 5) * 6.28f;
                     float cx = rad * Cos(th), cy = rad * Sin(th);
                     // Rings are tilted by 0.95 rad and flattened to 0.75 in depth; the tangent
                     // below uses the same factors.
@@ -212,7 +212,7 @@ namespace ZenSaver {
                     if (Facing(kd)) {
                         float tilt = Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(tan.Y, Math.Abs(tan.X))));
                         o[i].R = Q.Axis(new V3(0, 0, 1), tan.X < 0 ? -tilt : tilt)
-                               * Q.Axis(new V3(0, 1, 0), tan.X < 0 ? 3.1415927f : 0f)
+                               * Q.Axis(new V3(0, 1, 0), tan.X < 0 ? (float)Math.PI : 0f)
                                * Q.Axis(new V3(0, 1, 0), 0.4f * (tan.X < 0 ? -1 : 1) * tan.Z);
                     } else
                         o[i].R = Q.Axis(new V3(0, 1, 0), th * 0.5f + i)
@@ -263,11 +263,11 @@ namespace ZenSaver {
 
         // scene 2: the quilt, unwinding into the crane and back every cycle
         int SceneQuilt(bool toB, float t, float lt) {
-            Pose hA = default, cH = default;
+            Pose settled = default, crane = default;
             float asp = Aspect;
-            float Z = 1f;
+            float halfHeight = 1f;
             float spacing = 0.235f * dens;
-            int wide = (int)Math.Ceiling(2 * asp / spacing), high = (int)Math.Ceiling(2 * Z / spacing);
+            int wide = (int)Math.Ceiling(2 * asp / spacing), high = (int)Math.Ceiling(2 * halfHeight / spacing);
             int n = wide * high;
             Ensure(n);
             Pose[] o = toB ? b : a;
@@ -281,7 +281,7 @@ namespace ZenSaver {
                 float x = (col - (wide - 1) * 0.5f) * spacing;
                 int i = row * wide + col;
                 V3 g = new V3(x, y, 0);
-                float rad = g.Len / (float)Math.Sqrt(asp * asp + Z * Z);
+                float rad = g.Len / (float)Math.Sqrt(asp * asp + halfHeight * halfHeight);
                 // settled field: breath, wind ripple and sparkles
                 int sun = SunCell(g, t), kind = Kind[i];
                 bool solid = sun > 0;
@@ -290,18 +290,18 @@ namespace ZenSaver {
                 float wxr = (x + asp) / (2 * asp);
                 float wv = Sin(wxr * 6 - t * 1.0f + y * 1.7f);
                 float wh = Cos(wxr * 6 - t * 1.0f + y * 1.7f);
-                float luv = spark ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6f + Hash(i, 12) * 40), 4) : 0;
+                float twinkle = spark ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6f + Hash(i, 12) * 40), 4) : 0;
                 // -- settled pose
-                hA.P = new V3(x, y + 0.02f * wv, (solid ? 0.12f : 0f) + 0.08f * wv + 0.05f * bt);
-                hA.R = Q.Axis(new V3(0, 1, 0), -0.30f * wh + (Facing(kind) ? 0.35f : 0f))
-                     * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5f + i));
-                hA.S = 0.105f / dens * (solid ? 1.04f + 0.08f * bt : 0.92f + 0.12f * luv);
-                hA.Glow = solid ? 0.45f + 0.5f * bt : 0.15f + 0.9f * luv;
-                hA.A = 0;
+                settled.P = new V3(x, y + 0.02f * wv, (solid ? 0.12f : 0f) + 0.08f * wv + 0.05f * bt);
+                settled.R = Q.Axis(new V3(0, 1, 0), -0.30f * wh + (Facing(kind) ? 0.35f : 0f))
+                          * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5f + i));
+                settled.S = 0.105f / dens * (solid ? 1.04f + 0.08f * bt : 0.92f + 0.12f * twinkle);
+                settled.Glow = solid ? 0.45f + 0.5f * bt : 0.15f + 0.9f * twinkle;
+                settled.A = 0;
                 float tint = sun == 2 ? 2f : sun == 1 ? 1f : (spark ? 4f : 3f);
                 // Index 1 core, 2 rays... stored as tint*2 + 0.85, so TintScale recovers the index
                 // tint and fades the 0.85 fraction.
-                hA.Tint = tint * 2f + 0.85f;
+                settled.Tint = tint * 2f + 0.85f;
                 // -- crane pose: spread along the loop in three slots
                 int slot = i % 3;
                 // Instances with the same i/3 share a loop angle; slots 0 and 1 orbit it in
@@ -315,18 +315,18 @@ namespace ZenSaver {
                 V3 Nh = V3.Cross(T, new V3(0, 0, 1)).Norm;
                 V3 Bh = V3.Cross(T, Nh);
                 if (slot < 2) { float s = u * 6 + t * 0.8f + slot * 3.14159f; q += (Nh * Cos(s) + Bh * Sin(s)) * (0.18f - 0.15f * morph); }
-                cH.P = new V3(q.X * 1.05f, q.Y, q.Z - 0.15f);
+                crane.P = new V3(q.X * 1.05f, q.Y, q.Z - 0.15f);
                 if (Facing(kind)) {
                     float tilt = Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(T.Y, Math.Abs(T.X))));
-                    cH.R = Q.Axis(new V3(0, 0, 1), T.X < 0 ? -tilt : tilt)
-                         * Q.Axis(new V3(0, 1, 0), T.X < 0 ? 3.1415927f : 0f);
+                    crane.R = Q.Axis(new V3(0, 0, 1), T.X < 0 ? -tilt : tilt)
+                            * Q.Axis(new V3(0, 1, 0), T.X < 0 ? (float)Math.PI : 0f);
                 } else
-                    cH.R = Q.Axis(new V3(0, 0, 1), -0.2f * (float)Math.Atan2(T.Y, T.X) * (1 - morph))
-                         * Q.Axis(new V3(0, 1, 0), 0.4f * Sin(u * 2 + t * 0.4f))
-                         * Q.Axis(new V3(1, 0, 0), 0.15f * Sin(t * 0.5f + i));
-                cH.S = (slot < 2 ? 0.12f : 0.105f) * (1 - 0.28f * morph) / dens;
-                cH.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(u * 4 - t * 1.6f + slot), 4);
-                cH.A = 0; cH.Tint = 0;
+                    crane.R = Q.Axis(new V3(0, 0, 1), -0.2f * (float)Math.Atan2(T.Y, T.X) * (1 - morph))
+                            * Q.Axis(new V3(0, 1, 0), 0.4f * Sin(u * 2 + t * 0.4f))
+                            * Q.Axis(new V3(1, 0, 0), 0.15f * Sin(t * 0.5f + i));
+                crane.S = (slot < 2 ? 0.12f : 0.105f) * (1 - 0.28f * morph) / dens;
+                crane.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(u * 4 - t * 1.6f + slot), 4);
+                crane.A = 0; crane.Tint = 0;
                 // unwind outward from the centre, fold back in a scattered order
                 float mix;
                 // Unwind starts later for cells farther from the centre (rad 0..1 delays up to 1.4
@@ -335,12 +335,12 @@ namespace ZenSaver {
                 else if (cycle < 13.5f) mix = Smooth((cycle - 2.5f - 1.4f * rad) / 1.6f);
                 else mix = 1 - Smooth((cycle - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
                 // The sine lifts each cell toward the viewer mid-flight, peaking at mix 0.5.
-                o[i].P = V3.Lerp(hA.P, cH.P, mix) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * mix));
-                o[i].R = Q.Slerp(hA.R, cH.R, mix);
-                o[i].S = hA.S + (cH.S - hA.S) * mix;
-                o[i].Glow = hA.Glow + (cH.Glow - hA.Glow) * mix;
+                o[i].P = V3.Lerp(settled.P, crane.P, mix) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * mix));
+                o[i].R = Q.Slerp(settled.R, crane.R, mix);
+                o[i].S = settled.S + (crane.S - settled.S) * mix;
+                o[i].Glow = settled.Glow + (crane.Glow - settled.Glow) * mix;
                 o[i].Calm = 0.5f;
-                o[i].Tint = TintScale(hA.Tint, 1 - mix);
+                o[i].Tint = TintScale(settled.Tint, 1 - mix);
             }
             }
             return n;
@@ -429,7 +429,7 @@ namespace ZenSaver {
                 // Cosine easing takes the turn from 0 to one full revolution without a jump at
                 // either end.
                 float k = 0.5f - 0.5f * Cos(Math.PI * f / len);
-                r *= Q.Axis(new V3(0, 1, 0), k * 6.2831855f * (Hash(seed, 34) < 0.5f ? -1 : 1));
+                r *= Q.Axis(new V3(0, 1, 0), k * 2 * (float)Math.PI * (Hash(seed, 34) < 0.5f ? -1 : 1));
             }
             return r;
         }
