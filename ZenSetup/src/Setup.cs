@@ -32,6 +32,11 @@ namespace ZenSetup
         {
             get { return Path.Combine(AppDir, "SakuraZenSetup.exe"); }
         }
+        // Whether exe is the setup in the install folder, whatever its case or form of path.
+        public static bool IsAppSetup(string exe)
+        {
+            return string.Equals(Path.GetFullPath(exe), Path.GetFullPath(AppSetup), StringComparison.OrdinalIgnoreCase);
+        }
     }
 
     internal static class Log
@@ -81,7 +86,7 @@ namespace ZenSetup
             Log.Write("copying setup -> " + Paths.AppSetup);
             Directory.CreateDirectory(Paths.AppDir);
             // Already running from the install folder? Then there is nothing to copy.
-            if (!string.Equals(Path.GetFullPath(setupExe), Path.GetFullPath(Paths.AppSetup), StringComparison.OrdinalIgnoreCase))
+            if (!Paths.IsAppSetup(setupExe))
                 Replace(setupExe, Paths.AppSetup);
 
             Log.Write("writing uninstall entry");
@@ -451,7 +456,7 @@ namespace ZenSetup
                 primary.Visible = false;
                 // The folder removal starts about two seconds after the admin step. A setup running
                 // from that folder closes, so its process exits and releases its file in time.
-                if (string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(Paths.AppSetup), StringComparison.OrdinalIgnoreCase))
+                if (Paths.IsAppSetup(Application.ExecutablePath))
                     Close();
             }
             catch (Exception ex)
