@@ -146,11 +146,11 @@ namespace ZenSetup
         public static void MakeCurrent(string scrPath, int minutes)
         {
             // Sets the idle timeout in seconds, so minutes are multiplied by 60: the box's range
-            // of 1 to 120 gives 60 to 7200 seconds, and the default of 5 gives 300. SPIF_UPDATE writes
-            // the change to the user profile and broadcasts it.
+            // of 1 to 120 gives 60 to 7200 seconds, and the default of 5 gives 300. SPIF_UPDATE
+            // writes the change to the user profile and broadcasts it.
             Native.SystemParametersInfo(Native.SPI_SETSCREENSAVETIMEOUT, (uint)(minutes * 60), IntPtr.Zero, Native.SPIF_UPDATE);
-            // SPI_SETSCREENSAVEACTIVE with 1 turns the screensaver on. Without it, the timeout and path can be
-            // set while the screensaver stays off.
+            // SPI_SETSCREENSAVEACTIVE with 1 turns the screensaver on. Without it, the timeout and
+            // path can be set while the screensaver stays off.
             Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 1, IntPtr.Zero, Native.SPIF_UPDATE);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
             {
@@ -177,8 +177,8 @@ namespace ZenSetup
                 // Clear the screensaver choice only if it really is ours.
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
                     key.DeleteValue("SCRNSAVE.EXE", false);
-                // SPI_SETSCREENSAVEACTIVE with 0 turns the screensaver off, so Windows does not keep trying to
-                // start a removed file.
+                // SPI_SETSCREENSAVEACTIVE with 0 turns the screensaver off, so Windows does not keep
+                // trying to start a removed file.
                 Native.SystemParametersInfo(Native.SPI_SETSCREENSAVEACTIVE, 0, IntPtr.Zero, Native.SPIF_UPDATE);
             }
             // The false argument makes a missing settings key a no-op rather than an error.
